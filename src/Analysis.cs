@@ -42,7 +42,7 @@ namespace ThermoFisher.oapcli
             /* try to open the file */
             if (name != null)
 	        {
-                file = null;;
+                Open(name);
 	        }
         }
 

@@ -235,6 +235,41 @@ namespace ThermoFisher.oapcli
         }
 
         /// <summary>
+        /// Tests whether a scan header passes any of the filters.
+        /// </summary>
+        /// <param name="filters">The filters.</param>
+        /// <param name="num_filters">The number of filters.</param>
+        /// <param name="scan_head">The scan header.</param>
+        /// <returns>True when a filter matches the header.</returns>
+        public bool TestScan(OAPScanFilter* filters, int num_filters, _oap_scan_header* scan_head)
+        {
+            // A filter matches on the MS level and, above level 0, on the precursor m/z too.
+            for (int i = 0; i < num_filters; i++)
+            {
+                if (filters[i].ms_level == scan_head->ms_level &&
+                    (scan_head->ms_level == 0 || filters[i].dPrecursorMass == scan_head->precursor_mz))
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Destructor
+        /// </summary>
+        private void _Scan()
+        {
+            // The scan owns all that it holds, each from NativeMethods.@new; delete ignores null.
+            NativeMethods.delete(header);
+            NativeMethods.delete(readings);
+            NativeMethods.delete(pRawDataArray);
+            NativeMethods.delete(pRawIndexArray);
+            header = null;
+            readings = null;
+            pRawDataArray = null;
+            pRawIndexArray = null;
+        }
+
+        /// <summary>
         /// Destructor
         /// </summary>
         protected virtual void Dispose(bool p)
