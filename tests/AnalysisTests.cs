@@ -93,6 +93,7 @@ unsafe public class AnalysisTests
     {
         using OAPDataFile file = new OAPDataFile(Native(Write(scans)), FileMode.OAP_READ);
         _analysis_header* header = (_analysis_header*)NativeMethods.@new((uint)sizeof(_analysis_header));
+        // The ten string fields come first in the header.
         nuint* strings = (nuint*)header;
         for (int i = 0; i < 10; i++)
             strings[i] = (nuint)NativeMethods._strdup(Native("string"));
