@@ -81,8 +81,7 @@ unsafe static class AnalysisFile
     public static double[] Peaks(Scan scan)
     {
         double[] peaks = new double[2 * scan.GetNumReadings()];
-        if (peaks.Length > 0)
-            Marshal.Copy((IntPtr)scan.GetReadings(), peaks, 0, peaks.Length);
+        Marshal.Copy((IntPtr)scan.GetReadings(), peaks, 0, peaks.Length);
         return peaks;
     }
 }
