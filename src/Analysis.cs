@@ -395,6 +395,8 @@ namespace ThermoFisher.oapcli
                             scanCurrent.Dispose();
                         *nFirstValidScan = tmp;
                     }
+                    else
+                        scanLast.Dispose();
                 }
             }
         }

@@ -137,9 +137,11 @@ namespace ThermoFisher.oapcli
             if (p)
             {
                 // The header came from the native allocator, so it is released with
-                // NativeMethods.delete and not left to the garbage collector.
+                // NativeMethods.delete and not left to the garbage collector, and cleared so that
+                // a second Dispose frees nothing.
                 if (anal_header != null)
                     NativeMethods.delete((void*)anal_header);
+                anal_header = null;
             }
         }
 

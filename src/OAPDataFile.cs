@@ -57,6 +57,7 @@ namespace ThermoFisher.oapcli
             {
                 NativeMethods.oap_close(oap_file);
             }
+            oap_file = null;
             /* if this happens to be the same header we got from the analysis constructor there is a danger
             of getting a double free.
             */
@@ -78,10 +79,10 @@ namespace ThermoFisher.oapcli
         public override bool Open(sbyte *name ,FileMode access_mode )
         {
             sbyte *tmp;
-            // Reusing this object for another file closes the previous native handle first.
+            // Reusing this object for another file closes the previous file and its header first.
             if(this.oap_file != null)
                 {
-                    NativeMethods.oap_close(this.oap_file);
+                    Close();
                 }
             if(name != null)
                 {
@@ -102,7 +103,7 @@ namespace ThermoFisher.oapcli
                     NativeMethods.free((void*)tmp);
 	            }
 
-            // A failed open returns before file_access and anal_header are changed.
+            // A failed open returns with no file and no header held, before file_access is changed.
             if (this.oap_file == null)
                 return false;
 

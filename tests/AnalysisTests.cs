@@ -30,6 +30,12 @@ unsafe public class AnalysisTests
         // A second Open closes the first file.
         Assert.True(analysis.Open(Native(name)));
         Assert.True(analysis.IsOpen());
+        // Disposing twice, here and at the end of the block, frees nothing twice.
+        analysis.Dispose();
+
+        // Opening an open file again with a null name closes it and opens nothing.
+        using OAPDataFile file = new OAPDataFile(Native(name), FileMode.OAP_READ);
+        Assert.False(file.Open(null, FileMode.OAP_READ));
     }
 
     [Fact]
