@@ -72,8 +72,7 @@ namespace ThermoFisher.oapcli
                 return true;
             // A file that did not open is disposed and dropped, so IsOpen reports false and no
             // native memory stays held.
-            DataFile dTmp = this.file;
-            dTmp.Dispose();
+            this.file.Dispose();
             this.file = null;
             return false;
         }
@@ -101,21 +100,18 @@ namespace ThermoFisher.oapcli
         /// </summary>
         public bool Close()
         {
-            int bClosed = 1;
-            DataFile dTmp;
-            
+            bool closed = true;
+
             // Returns the result of file.Close(), or true when nothing was open. The DataFile is
             // disposed after closing, so pointers obtained from it are invalid afterwards.
-            if ((dTmp = file) != null)
+            if (file != null)
             {
-                bClosed = file.Close () ? 1 : 0;
-                dTmp = file;
-                if (dTmp != null)
-                    dTmp.Dispose();
+                closed = file.Close ();
+                file.Dispose();
             }
             file = null;
 
-            return (bClosed == 0 ? 0 : 1) == 1;
+            return closed;
         }
 
         /// <summary>
@@ -123,7 +119,7 @@ namespace ThermoFisher.oapcli
         /// </summary>
         public bool IsOpen()
         {
-            return (file == null ? 0 : 1) == 1;
+            return file != null;
         }
 
         /// <summary>

@@ -50,7 +50,6 @@ namespace ThermoFisher.oapcli
 
         private void _DataFileOap()
         {
-            analysis *tmp;
             // Releases the native handle and the private analysis record. The inherited
             // anal_header is not touched here, because DataFile.Dispose frees that.
             if (oap_file != null)
@@ -61,8 +60,7 @@ namespace ThermoFisher.oapcli
             /* if this happens to be the same header we got from the analysis constructor there is a danger
             of getting a double free.
             */
-            tmp = this.analysis_header;
-            if (tmp != null)
+            if (this.analysis_header != null)
             {
                 NativeMethods.delete((void *)this.analysis_header);
                 this.analysis_header = null;
@@ -118,13 +116,13 @@ namespace ThermoFisher.oapcli
         /// </summary>
         public override bool Close()
         {
-            int open_result = 1; /* assume that we haven't opened the file */
+            int close_result = 1; /* assume that we haven't opened the file */
 
             if (oap_file != null)
             {
                 // The header strings and struct are freed only when a handle was open, but
                 // anal_header is cleared either way.
-                open_result = NativeMethods.oap_close (oap_file);
+                close_result = NativeMethods.oap_close (oap_file);
                 /* Delete the analysis header */
                 this.anal_header = DeleteAnalysisHeader(anal_header);
             }
@@ -132,7 +130,7 @@ namespace ThermoFisher.oapcli
             this.anal_header = null;
             this.oap_file = null;
 
-            return ((open_result == 0) ? 0 : 1) == 1;
+            return close_result != 0;
         }
 
         /// <summary>
