@@ -149,43 +149,39 @@ namespace ThermoFisher.oapcli
                 {
                     /* going up one from here is the next scan */
                     (*pos)++;
-                    int posTmp = *pos;
-                    return this.file != null ? this.file.GetScan(posTmp) : null;
+                    return GetScan(*pos);
                 }
                 else
                 {
-                    _oap_scan_header* scTmp;
+                    _oap_scan_header* scan_head;
                     /* go up to the next scan which passes filters */
                     (*pos)++;
-                    int posTmp = *pos;
-                    scTmp = file.GetScanHeader (posTmp);
-                    if (scTmp != null)
+                    scan_head = file.GetScanHeader (*pos);
+                    if (scan_head != null)
                     {
                         while (true)
                         {
-                            if (scScan.TestScan (filters, num_filters, scTmp))
+                            if (scScan.TestScan (filters, num_filters, scan_head))
                                 break;
-                            NativeMethods.delete ((void*)scTmp);
+                            NativeMethods.delete (scan_head);
 
                             (*pos)++;
-                            posTmp = *pos;
-                            scTmp = file.GetScanHeader (posTmp);
+                            scan_head = file.GetScanHeader (*pos);
                             // A null header marks the end of the file. Null is then returned with
                             // *pos left on that missing position.
-                            if (scTmp == null)
+                            if (scan_head == null)
                                 break;
                         }
-                        if (scTmp == null)
+                        if (scan_head == null)
                             return null;
                     }
                     else
                         return null;
 
                     /* now we need to get the scan we tested */
-                    NativeMethods.delete ((void*)scTmp);
+                    NativeMethods.delete (scan_head);
 
-                    int tmp = *pos;
-                    return this.file != null ? this.file.GetScan(tmp) : null;;
+                    return GetScan(*pos);
 
                 }
             } finally {
