@@ -209,7 +209,7 @@ namespace ThermoFisher.oapcli
             int hi;
             _oap_scan_header* lo_scan;
             int lo;
-            _oap_scan_header* tmp;
+            _oap_scan_header* hi_scan;
             _oap_scan_header* guess_scan;
             int pos, guess;
 
@@ -226,22 +226,22 @@ namespace ThermoFisher.oapcli
             if (lo_scan->start_time >= scan_time)
             {
                 /* special case, first scan triggers search */
-                NativeMethods.delete((void*)lo_scan);
+                NativeMethods.delete(lo_scan);
                 return 1;
             }
 
             /* check the end now */
             hi = this.file.GetAnalysisHeader()->num_scans;
-            tmp = this.file.GetScanHeader(hi);
-            if (tmp->start_time < scan_time)
+            hi_scan = this.file.GetScanHeader(hi);
+            if (hi_scan->start_time < scan_time)
             {
                 /* special case, no results in this analysis */
-                NativeMethods.delete((void*)lo_scan);
-                NativeMethods.delete((void*)tmp);
+                NativeMethods.delete(lo_scan);
+                NativeMethods.delete(hi_scan);
                 return hi;
             }
 
-            // lo_scan starts before scan_time and tmp starts at or after it. Each step keeps the
+            // lo_scan starts before scan_time and hi_scan starts at or after it. Each step keeps the
             // header of the moved bound and deletes the one it replaces, so exactly two headers
             // stay live.
             while (hi > lo + 1)
@@ -251,26 +251,26 @@ namespace ThermoFisher.oapcli
                 if (guess_scan->start_time < scan_time)
                 {
                     /* still too low */
-                    NativeMethods.delete((void*)lo_scan);
+                    NativeMethods.delete(lo_scan);
                     lo_scan = guess_scan;
                     lo = guess;
                 }
                 else
                 {
                     /* too high */
-                    NativeMethods.delete((void*)tmp);
-                    tmp = guess_scan;
+                    NativeMethods.delete(hi_scan);
+                    hi_scan = guess_scan;
                     hi = guess;
                 }
             }   /* this terminates with the closest scan found */
             // Picks the nearer bound, and a tie goes to hi. Example: with 10.0 at lo and 10.4 at
             // hi, a scan_time of 10.1 gives lo and 10.2 gives hi.
-            if (scan_time - lo_scan->start_time < tmp->start_time - scan_time)
+            if (scan_time - lo_scan->start_time < hi_scan->start_time - scan_time)
                 pos = lo;
             else
 	            pos = hi;
-            NativeMethods.delete((void*)lo_scan);
-            NativeMethods.delete((void*)tmp);
+            NativeMethods.delete(lo_scan);
+            NativeMethods.delete(hi_scan);
             return pos;
         }
 
@@ -329,7 +329,7 @@ namespace ThermoFisher.oapcli
                         else
                             f->dPrecursorMass = scan_head->precursor_mz;
                     }
-                    NativeMethods.delete((void*)scan_head);
+                    NativeMethods.delete(scan_head);
                     // Headers are read from position 0 upward until the first null header.
                     scan_head = this.file.GetScanHeader (tmp);
                 } while (scan_head != null);

@@ -125,7 +125,7 @@ namespace ThermoFisher.oapcli
         private void _DataFile()
         {
             if (anal_header != null)
-                NativeMethods.delete((void*)anal_header);
+                NativeMethods.delete(anal_header);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace ThermoFisher.oapcli
                 // NativeMethods.delete and not left to the garbage collector, and cleared so that
                 // a second Dispose frees nothing.
                 if (anal_header != null)
-                    NativeMethods.delete((void*)anal_header);
+                    NativeMethods.delete(anal_header);
                 anal_header = null;
             }
         }

@@ -62,7 +62,7 @@ namespace ThermoFisher.oapcli
             */
             if (this.analysis_header != null)
             {
-                NativeMethods.delete((void *)this.analysis_header);
+                NativeMethods.delete(this.analysis_header);
                 this.analysis_header = null;
             }
         }
@@ -98,7 +98,7 @@ namespace ThermoFisher.oapcli
                         {
                             this.oap_file = NativeMethods.oap_open(tmp,8192u);
                         }
-                    NativeMethods.free((void*)tmp);
+                    NativeMethods.free(tmp);
 	            }
 
             // A failed open returns with no file and no header held, before file_access is changed.
@@ -189,7 +189,7 @@ namespace ThermoFisher.oapcli
                 if (auiStringPointerAddresses != 0)
                     NativeMethods.free(auiStringPointerAddresses);
 
-                NativeMethods.delete((void *)pAnalHeader);
+                NativeMethods.delete(pAnalHeader);
                 pAnalHeader = null;
             }
             return pAnalHeader;
