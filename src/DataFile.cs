@@ -131,10 +131,10 @@ namespace ThermoFisher.oapcli
         /// <summary>
         /// Destructor
         /// </summary>
-        protected virtual void Dispose(bool p)
+        protected virtual void Dispose(bool disposing)
         {
-            // The header is freed only on the disposing path. A call with p false frees nothing.
-            if (p)
+            // The header is freed only on the disposing path. A call with disposing false frees nothing.
+            if (disposing)
             {
                 // The header came from the native allocator, so it is released with
                 // NativeMethods.delete and not left to the garbage collector, and cleared so that

@@ -272,10 +272,10 @@ namespace ThermoFisher.oapcli
         /// <summary>
         /// Destructor
         /// </summary>
-        protected virtual void Dispose(bool p)
+        protected virtual void Dispose(bool disposing)
         {
-            // Only the disposing path runs _Scan. A call with p false releases nothing.
-            if (p)
+            // Only the disposing path runs _Scan. A call with disposing false releases nothing.
+            if (disposing)
             {
                 _Scan();
             }
