@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 
 namespace ThermoFisher.oapcli
 {
@@ -287,14 +286,14 @@ namespace ThermoFisher.oapcli
             const int max_filters = 1000;
             _oap_scan_header* scan_head;
             Scan scScan = null;
-            int tmp;
+            int pos;
             OAPScanFilter *ret, f;
             int i;
             try
             {
                 scScan = new Scan ();
 
-                tmp = 0; /* get scan headers counter */
+                pos = 0; /* get scan headers counter */
                 if (this.file == null)
                     return null;
 
@@ -308,7 +307,7 @@ namespace ThermoFisher.oapcli
                 do
                 {
                     /* test each scan */
-                    tmp++;
+                    pos++;
                     // A header matches an existing entry when TestScan accepts it against that
                     // single filter. Only unmatched headers add an entry.
                     for (i = 0, f = ret; i < *num_filters; i++, f++)
@@ -331,7 +330,7 @@ namespace ThermoFisher.oapcli
                     }
                     NativeMethods.delete(scan_head);
                     // Headers are read from position 0 upward until the first null header.
-                    scan_head = this.file.GetScanHeader (tmp);
+                    scan_head = this.file.GetScanHeader (pos);
                 } while (scan_head != null);
                 return ret;
             } finally {
@@ -364,20 +363,20 @@ namespace ThermoFisher.oapcli
             /* only do this check once */
             if (*nFirstValidScan == 1)
             {
-                int tmp = this.file.GetAnalysisHeader()->first_valid_scan;
-                Scan scanLast = this.file != null ? this.file.GetScan (tmp) : null;
+                int pos = this.file.GetAnalysisHeader()->first_valid_scan;
+                Scan scanLast = GetScan (pos);
                 if (scanLast != null)
                 {
-                    Scan scanCurrent = this.file != null ? this.file.GetScan (tmp + 1) : null;
+                    Scan scanCurrent = GetScan (pos + 1);
                     if (scanCurrent != null)
                     {
                         while (scanLast.GetHeader()->start_time > scanCurrent.GetHeader()->start_time)
                         {   /* set first scan back */
-                            (tmp)++;
+                            pos++;
                             if (scanLast != null)
                                 scanLast.Dispose();
                             scanLast = scanCurrent;
-                            scanCurrent = this.file != null ? this.file.GetScan (tmp + 1) : null;
+                            scanCurrent = GetScan (pos + 1);
                             if (scanCurrent == null)
                                 break;
                         }
@@ -385,7 +384,7 @@ namespace ThermoFisher.oapcli
                             scanLast.Dispose();
                         if (scanCurrent != null)
                             scanCurrent.Dispose();
-                        *nFirstValidScan = tmp;
+                        *nFirstValidScan = pos;
                     }
                     else
                         scanLast.Dispose();

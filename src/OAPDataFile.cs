@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 
 namespace ThermoFisher.oapcli
 {
@@ -76,7 +75,7 @@ namespace ThermoFisher.oapcli
         /// <param name="access_mode">The access mode.</param>
         public override bool Open(sbyte *name ,FileMode access_mode )
         {
-            sbyte *tmp;
+            sbyte *name_copy;
             // Reusing this object for another file closes the previous file and its header first.
             if(this.oap_file != null)
                 {
@@ -85,20 +84,20 @@ namespace ThermoFisher.oapcli
             if(name != null)
                 {
                     /* some functions need the string to remain valid while using it */
-                    tmp = NativeMethods._strdup(name);
+                    name_copy = NativeMethods._strdup(name);
                     // Only a new file resets the scan-writing state: first_scan is raised and no
                     // current scan is held.
                     if(access_mode == FileMode.OAP_NEW)
                         {
-                            this.oap_file = NativeMethods.oap_open(tmp,49152u);
+                            this.oap_file = NativeMethods.oap_open(name_copy,49152u);
                             this.first_scan = true;
                             this.curr_scan = null;
                         }
                     else
                         {
-                            this.oap_file = NativeMethods.oap_open(tmp,8192u);
+                            this.oap_file = NativeMethods.oap_open(name_copy,8192u);
                         }
-                    NativeMethods.free(tmp);
+                    NativeMethods.free(name_copy);
 	            }
 
             // A failed open returns with no file and no header held, before file_access is changed.
@@ -205,9 +204,8 @@ namespace ThermoFisher.oapcli
             // The result is inverted: 0 means a centroid list. All four tests must hold:
             // packet_type bit 64 set and bit 16 clear, analyzer bit 64 clear, and ionization_mode
             // not 1. Example: packet_type 0x40 qualifies, 0x50 does not. pHeader must be non-null.
-            Byte tmPacketType = pHeader->packet_type;
-            if ((tmPacketType & 64) != 0 && (pHeader->analyzer & 64) == 0 &&
-                (tmPacketType & 16) == 0 && pHeader->ionization_mode != 1)
+            if ((pHeader->packet_type & 64) != 0 && (pHeader->analyzer & 64) == 0 &&
+                (pHeader->packet_type & 16) == 0 && pHeader->ionization_mode != 1)
             {
                 return 0;
             }
