@@ -395,9 +395,9 @@ namespace ThermoFisher.oapcli
         /// <summary>
         /// Destructor
         /// </summary>
-        protected virtual void Dispose(bool p)
+        protected virtual void Dispose(bool disposing)
         {
-            if (p)
+            if (disposing)
             {
                 _Analysis();
             }

@@ -435,9 +435,9 @@ namespace ThermoFisher.oapcli
         /// <summary>
         /// Destructor
         /// </summary>
-        protected override void Dispose(bool p)
+        protected override void Dispose(bool disposing)
         {
-            if (p)
+            if (disposing)
             {
                 // The finally block makes sure the base header is released even if closing the
                 // native file throws.
