@@ -133,7 +133,8 @@ namespace ThermoFisher.oapcli
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            // The header is freed only on the disposing path. A call with disposing false frees nothing.
+            // The header is freed only on the disposing path. A call with disposing false frees
+            // nothing.
             if (disposing)
             {
                 // The header came from the native allocator, so it is released with
